@@ -14,6 +14,7 @@ using System.Web.Script.Serialization;
 using System.Text.RegularExpressions;
 using System.Collections.Generic;
 using System.Linq;
+using System.Net;
 
 namespace PrecogEdition
 {
@@ -173,6 +174,39 @@ namespace PrecogEdition
             return table;
         }
 
+        /// <summary>
+        /// Refuses an archive with too many, duplicate, unsafe or linked entries before anything
+        /// is written. ReleaseUpdate applies the same rules to update archives.
+        /// </summary>
+        internal static void CheckEntries(ZipArchive zip)
+        {
+            if (zip.Entries.Count > 20000) {
+                throw new InvalidDataException("Too many ZIP entries.");
+            }
+            // Case-insensitive, because names differing only in case would land on the same
+            // file on Windows.
+            var names = new HashSet<string>(
+                StringComparer.OrdinalIgnoreCase);
+            foreach (var e in zip.Entries) {
+                if (!names.Add(e.FullName)) {
+                    throw new InvalidDataException("Duplicate ZIP entry.");
+                }
+                if (e.FullName.Contains("\\") ||
+                    e.FullName.StartsWith("/") ||
+                    e.FullName.Contains(":") ||
+                    e.FullName.Split('/').Any(
+                        p => p == ".." || p == ".")) {
+                    throw new InvalidDataException("Unsafe ZIP entry.");
+                }
+                // The high 16 bits of the external attributes hold the Unix mode; file type
+                // 0xA000 marks a symbolic link.
+                if (((e.ExternalAttributes >> 16) & 0xF000) == 0xA000) {
+                    throw new InvalidDataException(
+                        "Linked ZIP entries are not supported.");
+                }
+            }
+        }
+
         public static void Extract(string archive, string stage,
             Action<string> progress, CancellationToken cancel)
         {
@@ -181,31 +215,7 @@ namespace PrecogEdition
             }
             NoLinks(Path.GetDirectoryName(stage));
             using (ZipArchive zip = ZipFile.OpenRead(archive)) {
-                if (zip.Entries.Count > 20000) {
-                    throw new InvalidDataException("Too many ZIP entries.");
-                }
-                // Case-insensitive, because names differing only in case would land on the same
-                // file on Windows.
-                var names = new HashSet<string>(
-                    StringComparer.OrdinalIgnoreCase);
-                foreach (var e in zip.Entries) {
-                    if (!names.Add(e.FullName)) {
-                        throw new InvalidDataException("Duplicate ZIP entry.");
-                    }
-                    if (e.FullName.Contains("\\") ||
-                        e.FullName.StartsWith("/") ||
-                        e.FullName.Contains(":") ||
-                        e.FullName.Split('/').Any(
-                            p => p == ".." || p == ".")) {
-                        throw new InvalidDataException("Unsafe ZIP entry.");
-                    }
-                    // The high 16 bits of the external attributes hold the Unix mode; file type
-                    // 0xA000 marks a symbolic link.
-                    if (((e.ExternalAttributes >> 16) & 0xF000) == 0xA000) {
-                        throw new InvalidDataException(
-                            "Linked ZIP entries are not supported.");
-                    }
-                }
+                CheckEntries(zip);
                 var sums = Checksums(zip);
                 // Directory entries end in '/' and are skipped; their folders are created from the
                 // file paths.
@@ -474,6 +484,338 @@ namespace PrecogEdition
                     launchGate.ReleaseMutex();
                 }
             }
+        }
+    }
+
+    public static class ReleaseUpdate
+    {
+        private const string Manifest = "release-manifest.json";
+        private const string Stage = ".precog-update";
+        private const string Journal = "precog-update.pending";
+        private const string Game = "GameData/MinorityReport";
+
+        /// <summary>
+        /// Quotes one argument for the Windows command line. Backslashes count only before a
+        /// quote, so those are doubled, and an inner quote gets one more to escape it.
+        /// </summary>
+        public static string Quote(string value)
+        {
+            var quoted = new StringBuilder("\"");
+            int slashes = 0;
+            foreach (char c in value) {
+                if (c == '\\') {
+                    slashes++;
+                    continue;
+                }
+                quoted.Append('\\', c == '"' ? slashes * 2 + 1 : slashes);
+                quoted.Append(c);
+                slashes = 0;
+            }
+            return quoted.Append('\\', slashes * 2).Append('"').ToString();
+        }
+
+        private static T Read<T>(string path)
+        {
+            return new JavaScriptSerializer().Deserialize<T>(
+                File.ReadAllText(path));
+        }
+
+        private static string Hex(byte[] hash)
+        {
+            return BitConverter.ToString(hash).Replace("-", "")
+                .ToLowerInvariant();
+        }
+
+        /// <summary>
+        /// Returns null for a missing file, so an absent file matches no hash.
+        /// </summary>
+        private static string Hash(string path)
+        {
+            if (!File.Exists(path)) {
+                return null;
+            }
+            using (SHA256 hasher = SHA256.Create())
+            using (FileStream s = File.OpenRead(path)) {
+                return Hex(hasher.ComputeHash(s));
+            }
+        }
+
+        private static string Local(string package, string path)
+        {
+            return Path.Combine(package,
+                path.Replace('/', Path.DirectorySeparatorChar));
+        }
+
+        /// <summary>
+        /// Only http, https and file addresses are fetched; the feed and the archive both come
+        /// through here.
+        /// </summary>
+        private static WebResponse Fetch(string address)
+        {
+            var uri = new Uri(address);
+            if (uri.Scheme != Uri.UriSchemeHttp &&
+                uri.Scheme != Uri.UriSchemeHttps &&
+                uri.Scheme != Uri.UriSchemeFile) {
+                throw new InvalidDataException(
+                    "Unsupported update address: " + address);
+            }
+            return WebRequest.Create(uri).GetResponse();
+        }
+
+        /// <summary>
+        /// Copies exactly bytes bytes into a new file and returns their SHA-256. A longer stream
+        /// stops as soon as it runs past the limit, so disk use stays bounded.
+        /// </summary>
+        private static string Save(Stream input, string target, long bytes,
+            Action<string> progress, CancellationToken cancel)
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(target));
+            using (FileStream output = new FileStream(target,
+                FileMode.CreateNew, FileAccess.Write, FileShare.None))
+            using (SHA256 hasher = SHA256.Create()) {
+                var buffer = new byte[1024 * 1024];
+                long copied = 0, last = -1;
+                int n;
+                while ((n = input.Read(buffer, 0, buffer.Length)) > 0) {
+                    cancel.ThrowIfCancellationRequested();
+                    copied += n;
+                    if (copied > bytes) {
+                        throw new InvalidDataException(
+                            "Update file is larger than published: " +
+                            Path.GetFileName(target));
+                    }
+                    output.Write(buffer, 0, n);
+                    hasher.TransformBlock(buffer, 0, n, null, 0);
+                    long percent = copied * 100 / bytes;
+                    if (progress != null && percent != last) {
+                        progress("Downloading update: " + percent + "%");
+                        last = percent;
+                    }
+                }
+                hasher.TransformFinalBlock(buffer, 0, 0);
+                if (copied != bytes) {
+                    throw new InvalidDataException(
+                        "Update file is shorter than published: " +
+                        Path.GetFileName(target));
+                }
+                output.Flush(true);
+                return Hex(hasher.Hash);
+            }
+        }
+
+        /// <summary>
+        /// Returns the published offer for the installed version, or null when the feed is not
+        /// set or offers nothing for this version.
+        /// </summary>
+        public static UpdateOffer Check(string package)
+        {
+            var feed = Environment.GetEnvironmentVariable("PRECOG_UPDATE_FEED");
+            if (string.IsNullOrEmpty(feed)) {
+                return null;
+            }
+            var installed = Read<ReleaseManifest>(
+                Path.Combine(package, Manifest));
+            List<UpdateOffer> offers;
+            using (WebResponse response = Fetch(feed))
+            using (StreamReader r = new StreamReader(
+                response.GetResponseStream(), Encoding.UTF8)) {
+                offers = new JavaScriptSerializer()
+                    .Deserialize<List<UpdateOffer>>(r.ReadToEnd());
+            }
+            return offers == null ? null : offers.FirstOrDefault(
+                o => o != null && o.from_version == installed.version);
+        }
+
+        /// <summary>
+        /// The staged manifest must come from the offer, fit the installed release and carry
+        /// a passed build whose game exe and dll are the verified ones.
+        /// </summary>
+        private static void Verify(ReleaseManifest staged,
+            ReleaseManifest installed, UpdateOffer offer)
+        {
+            if (staged == null || staged.format != 1 || staged.files == null ||
+                staged.files.Any(f => f == null || f.path == null) ||
+                staged.product != installed.product ||
+                staged.game_xbe_sha1 != installed.game_xbe_sha1 ||
+                staged.version != offer.version) {
+                throw new InvalidDataException(
+                    "The update does not fit this installation.");
+            }
+            Func<string, string, bool> verified = (path, hash) =>
+                hash != null && staged.files.Any(
+                    f => f.path == path && f.sha256 == hash);
+            if (!staged.build_passed || !staged.windows_startup_passed ||
+                !verified(Game + ".exe", staged.verified_exe_sha256) ||
+                !verified(Game + ".dll", staged.verified_dll_sha256)) {
+                throw new InvalidDataException(
+                    "This release is not verified.");
+            }
+        }
+
+        public static void DownloadAndStage(string package, UpdateOffer offer,
+            Action<string> progress, CancellationToken cancel)
+        {
+            var installed = Read<ReleaseManifest>(
+                Path.Combine(package, Manifest));
+            if (File.Exists(Path.Combine(package, Journal))) {
+                throw new IOException(
+                    "Restart the launcher to finish the previous update first.");
+            }
+            if (offer.bytes <= 0) {
+                throw new InvalidDataException("Invalid update size.");
+            }
+            string stage = Path.Combine(package, Stage);
+            string release = Path.Combine(stage, "release");
+            string archive = Path.Combine(stage, "update.zip");
+            // An earlier stage is replaced, never merged.
+            if (Directory.Exists(stage)) {
+                Directory.Delete(stage, true);
+            }
+            try {
+                using (WebResponse response = Fetch(offer.url))
+                using (Stream input = response.GetResponseStream()) {
+                    if (Save(input, archive, offer.bytes, progress, cancel) !=
+                        offer.sha256) {
+                        throw new InvalidDataException(
+                            "The update archive failed verification.");
+                    }
+                }
+                progress("Checking update files…");
+                using (ZipArchive zip = ZipFile.OpenRead(archive)) {
+                    HdPack.CheckEntries(zip);
+                    var entry = zip.GetEntry(Manifest);
+                    if (entry == null || entry.Length > 8L * 1024 * 1024) {
+                        throw new InvalidDataException(
+                            "The update archive holds no release manifest.");
+                    }
+                    using (Stream input = entry.Open()) {
+                        if (Save(input, Path.Combine(release, Manifest),
+                            entry.Length, null, cancel) != offer.manifest_sha256) {
+                            throw new InvalidDataException(
+                                "The release manifest failed verification.");
+                        }
+                    }
+                    var staged = Read<ReleaseManifest>(
+                        Path.Combine(release, Manifest));
+                    Verify(staged, installed, offer);
+                    var listed = staged.files.ToDictionary(f => f.path,
+                        StringComparer.OrdinalIgnoreCase);
+                    var archived = new HashSet<string>(
+                        StringComparer.OrdinalIgnoreCase);
+                    foreach (var e in zip.Entries) {
+                        if (e.FullName == Manifest || e.FullName.EndsWith("/")) {
+                            continue;
+                        }
+                        ReleaseFile f;
+                        if (!listed.TryGetValue(e.FullName, out f)) {
+                            throw new InvalidDataException(
+                                "The update archive holds an unlisted file: " +
+                                e.FullName);
+                        }
+                        using (Stream input = e.Open()) {
+                            if (Save(input, Local(release, f.path), f.bytes, null,
+                                cancel) != f.sha256) {
+                                throw new InvalidDataException(
+                                    "Update checksum failed: " + e.FullName);
+                            }
+                        }
+                        archived.Add(f.path);
+                    }
+                    // What the archive leaves out must already be installed as listed.
+                    foreach (var f in staged.files) {
+                        if (!archived.Contains(f.path) &&
+                            Hash(Local(package, f.path)) != f.sha256) {
+                            throw new InvalidDataException(
+                                "The update archive is missing " + f.path + ".");
+                        }
+                    }
+                }
+            } catch {
+                if (Directory.Exists(stage)) {
+                    Directory.Delete(stage, true);
+                }
+                throw;
+            }
+        }
+
+        /// <summary>
+        /// Records every file that changes, then writes the journal to disk before anything is
+        /// replaced, so Finish can complete an interrupted update at the next start.
+        /// </summary>
+        public static void Apply(string package, Action guard)
+        {
+            string release = Path.Combine(package, Stage, "release");
+            var staged = Read<ReleaseManifest>(Path.Combine(release, Manifest));
+            var journal = new UpdateJournal {
+                files = new List<UpdateRecord>()
+            };
+            foreach (var f in staged.files) {
+                string old = Hash(Local(package, f.path));
+                if (old == f.sha256) {
+                    continue;
+                }
+                if (Hash(Local(release, f.path)) != f.sha256) {
+                    throw new InvalidDataException(
+                        "The staged update is incomplete: " + f.path);
+                }
+                journal.files.Add(new UpdateRecord {
+                    path = f.path, existed = old != null, old_hash = old,
+                    new_hash = f.sha256
+                });
+            }
+            guard();
+            // CreateNew fails if a journal already exists. Flush(true) puts it on disk before any
+            // file is replaced.
+            using (FileStream j = new FileStream(Path.Combine(package, Journal),
+                FileMode.CreateNew, FileAccess.Write, FileShare.None)) {
+                var bytes = new UTF8Encoding(false).GetBytes(
+                    new JavaScriptSerializer().Serialize(journal));
+                j.Write(bytes, 0, bytes.Length);
+                j.Flush(true);
+            }
+            Finish(package);
+        }
+
+        /// <summary>
+        /// Rolls a journaled update forward. Each file is moved in from the stage only from the
+        /// state the journal recorded, so running this again after an interruption finishes the
+        /// same update.
+        /// </summary>
+        public static void Finish(string package)
+        {
+            string journal = Path.Combine(package, Journal);
+            if (!File.Exists(journal)) {
+                return;
+            }
+            string stage = Path.Combine(package, Stage);
+            string release = Path.Combine(stage, "release");
+            foreach (var r in Read<UpdateJournal>(journal).files) {
+                string target = Local(package, r.path);
+                string now = Hash(target);
+                if (now == r.new_hash) {
+                    continue;
+                }
+                if (now == null ? r.existed : now != r.old_hash) {
+                    throw new IOException(
+                        "An update was interrupted and " + r.path +
+                        " has changed since; the installation needs repair.");
+                }
+                if (now != null) {
+                    File.Replace(Local(release, r.path), target, null);
+                } else {
+                    Directory.CreateDirectory(Path.GetDirectoryName(target));
+                    File.Move(Local(release, r.path), target);
+                }
+            }
+            // A rerun after the manifest moved in finds it gone from the stage.
+            if (File.Exists(Path.Combine(release, Manifest))) {
+                File.Replace(Path.Combine(release, Manifest),
+                    Path.Combine(package, Manifest), null);
+            }
+            if (Directory.Exists(stage)) {
+                Directory.Delete(stage, true);
+            }
+            File.Delete(journal);
         }
     }
 }
