@@ -358,12 +358,9 @@ namespace PrecogEdition
             }
             string replacement = Path.Combine(t, "replacement");
             string backup = Path.Combine(t, lines[1]);
+            // With no backup, nothing was moved out: a first install had no previous pack.
             if (!Directory.Exists(replacement) && Directory.Exists(backup)) {
                 Directory.Move(backup, replacement);
-            }
-            if (!Directory.Exists(replacement)) {
-                throw new IOException(
-                    "Texture recovery could not find the previous pack.");
             }
             File.Delete(journal);
         }

@@ -73,7 +73,7 @@ namespace PrecogEdition.Tests
         }
 
         [Fact]
-        public void RecoverPutsTheBackupBackWhenTheNewPackNeverMovedIn()
+        public void RecoverPutsTheBackupBackOrClearsAnInterruptedFirstInstall()
         {
             var root = Scratch.Folder();
             var textures = Directory.CreateDirectory(Path.Combine(root, "textures")).FullName;
@@ -86,6 +86,14 @@ namespace PrecogEdition.Tests
             HdPack.Recover(root);
             Assert.Equal("old", File.ReadAllText(Path.Combine(textures, "replacement", "old.txt")));
             Assert.False(File.Exists(Path.Combine(textures, "precog-install.pending")));
+
+            // A first install stopped before its pack moved in leaves neither pack nor backup.
+            root = Scratch.Folder();
+            textures = Directory.CreateDirectory(Path.Combine(root, "textures")).FullName;
+            File.WriteAllLines(Path.Combine(textures, "precog-install.pending"), new[] {
+                ".precog-stage-" + Guid.NewGuid().ToString("N"), "precog-backup-" + Guid.NewGuid().ToString("N") });
+            Assert.Null(Install(root, Zip(1)));
+            Assert.Equal(Dds(1), Texture(root));
         }
     }
 }
