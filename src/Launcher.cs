@@ -106,11 +106,11 @@ public sealed class Launcher
     {
         // This gate is acquired and released on one thread within this synchronous method. A mutex
         // must be released by the thread that owns it.
-        using (Mutex singleInstance = new Mutex(false,
+        using (Mutex launchGate = new Mutex(false,
             @"Local\MinorityReportPrecogLaunchGate"))
         {
             bool owned;
-            try { owned = singleInstance.WaitOne(0); }
+            try { owned = launchGate.WaitOne(0); }
             catch (AbandonedMutexException) { owned = true; }
             if (!owned) throw new IOException("The game is already starting.");
             try
@@ -131,7 +131,7 @@ public sealed class Launcher
                 // start.
                 return Process.Start(GameStart(directory));
             }
-            finally { singleInstance.ReleaseMutex(); }
+            finally { launchGate.ReleaseMutex(); }
         }
     }
 
