@@ -345,8 +345,7 @@ public sealed class Launcher
             Refresh();
             // StartGame runs on the thread pool because recovery and update finishing do file work
             // while holding the gate.
-            Func<Process> start = () => StartGame(root);
-            Process process = await Task.Run(start);
+            Process process = await Task.Run(() => StartGame(root));
             using (process)
             {
                 if (process == null) throw new IOException("Windows did not start the game.");
