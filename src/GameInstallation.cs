@@ -164,18 +164,18 @@ namespace PrecogEdition {
         [STAThread]
         public static int Main(string[] args){
             try{
-                if(args.Length!=2)throw new System.IO.IOException("Update must be started from the launcher.");
-                var package=System.IO.Path.GetFullPath(args[0]);var parent=int.Parse(args[1]);
+                if(args.Length!=2)throw new IOException("Update must be started from the launcher.");
+                var package=Path.GetFullPath(args[0]);var parent=int.Parse(args[1]);
                 // ArgumentException means the parent process has already exited.
-                try{using(var p=System.Diagnostics.Process.GetProcessById(parent))if(!p.WaitForExit(60000))throw new System.IO.IOException("Close the launcher before updating.");}catch(ArgumentException){}
+                try{using(var p=Process.GetProcessById(parent))if(!p.WaitForExit(60000))throw new IOException("Close the launcher before updating.");}catch(ArgumentException){}
                 using(var gate=new System.Threading.Mutex(false,@"Local\MinorityReportPrecogLaunchGate")){
                     bool acquired;try{acquired=gate.WaitOne(0);}catch(System.Threading.AbandonedMutexException){acquired=true;}
-                    if(!acquired)throw new System.IO.IOException("The game or an installation is active.");
-                    try{ReleaseUpdate.Apply(package,()=>{ if(Launcher.GameRunning())throw new System.IO.IOException("Close the game before updating.");});}finally{gate.ReleaseMutex();}
+                    if(!acquired)throw new IOException("The game or an installation is active.");
+                    try{ReleaseUpdate.Apply(package,()=>{ if(Launcher.GameRunning())throw new IOException("Close the game before updating.");});}finally{gate.ReleaseMutex();}
                 }
                 // Runs only after a successful update, and after the gate is released so the
                 // launcher can take it.
-                System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(System.IO.Path.Combine(package,"Precog Edition Launcher.exe")){WorkingDirectory=package,UseShellExecute=true});
+                Process.Start(new ProcessStartInfo(Path.Combine(package,"Precog Edition Launcher.exe")){WorkingDirectory=package,UseShellExecute=true});
                 return 0;
             }catch(Exception ex){MessageBox.Show("Update not completed: "+ex.Message+"\nRestart the launcher to recover. Your assets and saves are preserved.","Precog Edition update",MessageBoxButton.OK,MessageBoxImage.Error);return 1;}
         }
