@@ -218,10 +218,9 @@ namespace PrecogEdition
                         StringComparison.Ordinal) &&
                     !e.FullName.EndsWith("/")).ToArray();
                 if (!entries.Any(e =>
-                    e.FullName == "textures/replacement/precog-hd/" +
-                        "manifest.json") ||
+                    e.FullName == Prefix + "precog-hd/manifest.json") ||
                     !entries.Any(e => e.FullName.StartsWith(
-                        "textures/replacement/precog-hd/") &&
+                        Prefix + "precog-hd/") &&
                         e.FullName.EndsWith(".dds"))) {
                     throw new InvalidDataException(
                         "This ZIP does not contain a Precog HD pack.");
